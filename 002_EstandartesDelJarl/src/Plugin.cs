@@ -63,7 +63,7 @@ namespace EstandartesDelJarl
         {
             Log = Logger;
             // Passing the nested Parches type patches only the methods declared there.
-            new Harmony(GUID).PatchAll(typeof(Parches));
+            new Harmony(GUID).CreateClassProcessor(typeof(Parches)).Patch();
             Log.LogInfo("Estandartes del Jarl: E = dibujo, Shift+E = forma, Alt+E = tamaño en cualquier bandera");
         }
 

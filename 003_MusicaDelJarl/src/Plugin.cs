@@ -134,7 +134,7 @@ public class Plugin : BaseUnityPlugin
 
         // Runs before the loads start, so the moon getter is ready as soon as Update runs.
         PrepararLuna();
-        new Harmony(GUID).PatchAll(typeof(Parches));
+        new Harmony(GUID).CreateClassProcessor(typeof(Parches)).Patch();
         StartCoroutine(CargarTodo());
     }
 

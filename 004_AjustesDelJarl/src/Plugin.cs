@@ -65,7 +65,7 @@ namespace AjustesDelJarl
             CargarPistas();
             // Patching comes after the binds and the load because both postfixes read these static
             // entries and the dictionary. Only Parches is patched, not the whole assembly.
-            new Harmony(GUID).PatchAll(typeof(Parches));
+            new Harmony(GUID).CreateClassProcessor(typeof(Parches)).Patch();
         }
 
         // Cada 3 s (hasta 6 veces) se mira si MonsterDB tiene un prefijo sobre
