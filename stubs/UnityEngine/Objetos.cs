@@ -30,6 +30,10 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) { if (!EsNulo(o)) o.Destruir(); }
         internal virtual void Destruir() { destruido = true; }
 
+        /// <summary>The live, active components of a type in the scene.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            Bucle.vivos.OfType<T>().Where(c => !c.destruido && c.gameObject.activeInHierarchy).ToArray();
+
         public static T Instantiate<T>(T original) where T : Object => (T)Copia.Instanciar(original);
         internal Object Clonar() => (Object)MemberwiseClone();
     }
