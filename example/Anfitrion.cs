@@ -136,12 +136,7 @@ namespace Example
         {
             Character c = Señalado != null ? Señalado.GetComponentInParent<Character>() : null;
             if (c == null) { Console.WriteLine("No señalas ninguna criatura"); return; }
-            // Taming takes a while in the game, and the crosshair leaves the creature meanwhile.
-            GameObject antes = Jugador.m_hovering;
-            Jugador.m_hovering = null;
-            Bucle.Llamar(Hud.instance, "Update");
             c.SetTamed(true);
-            Jugador.m_hovering = antes;
             Console.WriteLine("Domesticado: " + c.name);
         }
 

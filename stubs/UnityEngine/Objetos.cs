@@ -116,7 +116,7 @@ namespace UnityEngine
         internal override void Destruir()
         {
             foreach (var h in transform.hijos.ToArray()) h.gameObject.Destruir();
-            foreach (var c in componentes) c.Destruir();
+            foreach (var c in componentes.ToArray()) c.Destruir();
             transform.SetParent(null, false);
             destruido = true;
         }
