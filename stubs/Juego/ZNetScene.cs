@@ -68,7 +68,7 @@ public class ZNetScene : MonoBehaviour
     }
 
     /// <summary>A wooden pole across the top and a cloth of 1.18 x 2.97 m hanging from it: a
-    /// readable grid mesh whose UVs span the design, with vertex colours if asked.</summary>
+    /// readable grid mesh with UVs, and with vertex colours if asked.</summary>
     private void Estandarte(string nombre, string shader, bool colores)
     {
         GameObject g = Prefab(nombre, "$" + nombre);
@@ -93,7 +93,8 @@ public class ZNetScene : MonoBehaviour
                 int i = r * (columnas + 1) + c;
                 float u = c / (float)columnas, v = 1f - r / (float)filas;
                 vs[i] = new Vector3(1.18f * (u - 0.5f), -2.97f * (1f - v), 0f);
-                uv[i] = new Vector2(u, v);
+                // The second banner's design fills only part of its texture.
+                uv[i] = colores ? new Vector2(0.25f + 0.5f * u, 0.5f + 0.5f * v) : new Vector2(u, v);
                 cs[i] = new Color(1f - 0.5f * u, 0.2f, 0.2f + 0.6f * v, 1f);
                 if (r < filas && c < columnas)
                     tris.AddRange(new[] { i, i + columnas + 1, i + 1, i + 1, i + columnas + 1, i + columnas + 2 });
