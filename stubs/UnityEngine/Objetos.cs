@@ -356,7 +356,7 @@ namespace UnityEngine
         {
             for (Type t = origen.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    f.SetValue(destino, f.IsNotSerialized ? null : Valor(f.GetValue(origen), mapa));
+                    f.SetValue(destino, (f.Attributes & FieldAttributes.NotSerialized) != 0 ? null : Valor(f.GetValue(origen), mapa));
         }
 
         private static object Valor(object v, Dictionary<object, object> mapa)
