@@ -194,11 +194,10 @@ piece_potato_post = Trae un animal que te siga y usa el poste para atarlo (hasta
         {
             /// <summary>
             /// Holds the last hovered object and its hint, so Pista runs only when the crosshair
-            /// moves to a different object or that creature's tamed state changes.
+            /// moves to a different object.
             /// </summary>
             static GameObject ultimo;
             static string ultimaPista;
-            static bool ultimoDomado;
 
             // Al final del mensaje de mira se añade la pista, en color azul y pequeña.
             [HarmonyPostfix]
@@ -213,9 +212,7 @@ piece_potato_post = Trae un animal que te siga y usa el poste para atarlo (hasta
                     string normal = __instance.m_hoverName.text;
                     if (string.IsNullOrEmpty(normal)) return;
                     GameObject go = player.GetHoverObject();
-                    Character c = go != null ? go.GetComponentInParent<Character>() : null;
-                    bool domado = c != null && c.IsTamed();
-                    if (go != ultimo || domado != ultimoDomado) { ultimo = go; ultimoDomado = domado; ultimaPista = Pista(go); }
+                    if (go != ultimo) { ultimo = go; ultimaPista = Pista(go); }
                     // The Contains test keeps the hint from being appended twice if the label
                     // still holds an earlier frame's text.
                     if (ultimaPista == null || normal.Contains(ultimaPista)) return;

@@ -55,7 +55,7 @@ namespace Jarl.Tests
         {
             using var juego = new Juego();
             Assert.DoesNotContain(Azul, juego.Ejecutar("place Wolf", "look"));
-            Assert.Contains(Azul + "Silla, alforjas o barda", juego.Ejecutar("tame", "look"));
+            Assert.Contains(Azul + "Silla, alforjas o barda", juego.Ejecutar("place Wolf", "tame", "look"));
         }
 
         [Fact]
