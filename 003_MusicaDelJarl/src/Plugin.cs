@@ -357,6 +357,8 @@ public class Plugin : BaseUnityPlugin
         {
             case Estado.Asalto:
                 Tramo(bucleAsalto.Value, out bucleIni, out bucleFin);
+                // No clip during the horn delay, so Update does not restart the previous music.
+                clipActual = null;
                 // ev is non-null here because Deseado returns Asalto only when an event exists.
                 StartCoroutine(InicioAsalto(GritoDe(ev!)));
                 break;
@@ -395,6 +397,8 @@ public class Plugin : BaseUnityPlugin
     {
         clipActual = c;
         if (c == null) return;
+        // A track still fading out the previous music is left to fade; the other one starts.
+        if (pistas[pistaActiva].isPlaying) pistaActiva = 1 - pistaActiva;
         var p = pistas[pistaActiva];
         p.clip = c;
         // Clamping keeps the start point inside the clip even when desde is past its end.

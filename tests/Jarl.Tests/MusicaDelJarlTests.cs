@@ -67,8 +67,11 @@ namespace Jarl.Tests
             juego.Ejecutar("wait 72");
             Assert.InRange(Pistas().Single(p => p != luna).time, 60f, 61f);
 
-            Assert.Contains("Música: Luna -> Asalto (foresttrolls)", juego.Ejecutar("raid foresttrolls Troll", "wait 1"));
+            Assert.Contains("Música: Luna -> Asalto (foresttrolls)", juego.Ejecutar("raid foresttrolls Troll", "wait 5"));
             Assert.Contains("Música: Asalto -> Luna", juego.Ejecutar("raid off", "wait 1"));
+            // The raid music fades out on its own track while the moon music fades in.
+            Assert.Contains(Pistas(), p => p.isPlaying && p.clip.name == "asalto/musica.ogg");
+            Assert.Contains(Pistas(), p => p.isPlaying && p.clip.name == "lunasangre/musica.ogg");
             Assert.Contains("Música: Luna -> Nada", juego.Ejecutar("dead on", "wait 5"));
             Assert.DoesNotContain(Pistas(), p => p.isPlaying);
             Assert.Contains("Música: Nada -> Luna", juego.Ejecutar("dead off", "wait 1"));
