@@ -36,7 +36,7 @@ namespace EstandartesDelJarl
             // vertices per face.
             int cols = Mathf.Max(f.columnas, Mathf.Clamp(Mathf.CeilToInt(ancho * 5f), 6, 40));
             int filas = Mathf.Clamp(Mathf.CeilToInt(alto * 5f), 8, 48);
-            float pm = f.AnchoMaximo();
+            float anchoMaximo = f.AnchoMaximo();
 
             // Los shaders de vegetacion y de dos caras se ven por ambos lados; con
             // cualquier otro se duplican los vertices con los triangulos al reves
@@ -48,7 +48,7 @@ namespace EstandartesDelJarl
             int n = doble ? basicos * 2 : basicos;
             Vector3[] vs = new Vector3[n];
             Vector2[] uvs = new Vector2[n];
-            Color[] cols2 = em != null && em.col != null ? new Color[n] : null;
+            Color[] colores = em != null && em.col != null ? new Color[n] : null;
 
             for (int r = 0; r <= filas; r++)
             {
@@ -60,27 +60,27 @@ namespace EstandartesDelJarl
                     float x = (t - 0.5f) * f.anchura(borde);         // se abre o se cierra
                     // The depth bulge is zero on the first and last columns and where borde is 0
                     // or 1, and largest in the middle.
-                    float y = f.abombado * ancho * Mathf.Sin(Mathf.PI * t) * Mathf.Sin(Mathf.PI * borde);
+                    float fondo = f.abombado * ancho * Mathf.Sin(Mathf.PI * t) * Mathf.Sin(Mathf.PI * borde);
 
                     int idx = r * (cols + 1) + c;
                     // The top row sits at y = 0 and the cloth hangs toward negative y. The pinning
                     // in Estandarte depends on this.
-                    vs[idx] = new Vector3(x * ancho, -borde * alto, y);
+                    vs[idx] = new Vector3(x * ancho, -borde * alto, fondo);
                     // La coordenada del dibujo sale de la posicion del punto en la
                     // anchura maxima de la forma, asi la forma recorta el dibujo
-                    float su = x / pm + 0.5f;
-                    // Example: pm 1, a shape width of 0.5 at this row and t = 1 give x = 0.25 and
-                    // su = 0.75, so narrower rows show only the middle of the design. Without a
-                    // design, v is 1 - borde.
+                    float su = x / anchoMaximo + 0.5f;
+                    // Example: anchoMaximo 1, a shape width of 0.5 at this row and t = 1 give
+                    // x = 0.25 and su = 0.75, so narrower rows show only the middle of the design.
+                    // Without a design, v is 1 - borde.
                     Vector2 uv = em != null ? em.UV(su, borde) : new Vector2(su, 1f - borde);
                     uvs[idx] = uv;
-                    if (cols2 != null) cols2[idx] = em.Color(su, borde);
+                    if (colores != null) colores[idx] = em.Color(su, borde);
 
                     if (doble)
                     {
                         vs[idx + basicos] = vs[idx];                  // copia para
                         uvs[idx + basicos] = uv;                      // la otra cara
-                        if (cols2 != null) cols2[idx + basicos] = cols2[idx];
+                        if (colores != null) colores[idx + basicos] = colores[idx];
                     }
                 }
             }
@@ -112,7 +112,7 @@ namespace EstandartesDelJarl
             me.vertices = vs;
             me.uv = uvs;
             me.SetTriangles(tris, 0);
-            if (cols2 != null) me.colors = cols2;
+            if (colores != null) me.colors = colores;
             // The back vertices are separate copies with reversed triangles, so they get the
             // opposite normals.
             me.RecalculateNormals();

@@ -158,12 +158,12 @@ namespace EstandartesDelJarl
         {
             // Cloth width in metres: base width × outline aspect × size factor; base 1.18 with
             // "largo" (0.8) at "grande" (2) gives 1.888.
-            float pto = AnchoBase * fo.aspW * ta.fw;
+            float anchoTela = AnchoBase * fo.aspW * ta.fw;
             // Cloth height, built the same way: 2.97 × 2.2 × 2 = 13.068 for "largo" at "grande".
-            float aa = AltoBase * fo.aspH * ta.fh;
+            float altoTela = AltoBase * fo.aspH * ta.fh;
             // Widest point of the outline; for "vela" the sample at y = 0.5 gives 1.12, so the
             // pole and box grow to match the bulge.
-            float ancho = fo.AnchoMaximo();
+            float anchoMaximo = fo.AnchoMaximo();
 
             // vara
             Transform vara = raiz.Find("EJ_vara");
@@ -191,7 +191,7 @@ namespace EstandartesDelJarl
             float diam = 0.07f * Mathf.Max(1f, Mathf.Sqrt(ta.fw));
             // The primitive is 2 units tall, so Y scale is half the length. Length is cloth width
             // × widest point + 0.3 m; at the defaults that is 1.48 m, a scale of 0.74.
-            vara.localScale = new Vector3(diam, (pto * ancho + 0.3f) / 2f, diam);
+            vara.localScale = new Vector3(diam, (anchoTela * anchoMaximo + 0.3f) / 2f, diam);
 
             // colisión: una caja fina en la paravela
             Transform col = raiz.Find("EJ_colision");
@@ -203,16 +203,16 @@ namespace EstandartesDelJarl
                 g.AddComponent<BoxCollider>();
                 col = g.transform;
             }
-            // Together with the box height aa + 0.2, this centre makes the box run from aa below
-            // the anchor to 0.2 above it.
-            col.localPosition = anclaje + Vector3.down * (aa / 2f - 0.1f);
+            // Together with the box height altoTela + 0.2, this centre makes the box run from
+            // altoTela below the anchor to 0.2 above it.
+            col.localPosition = anclaje + Vector3.down * (altoTela / 2f - 0.1f);
             BoxCollider box = col.GetComponent<BoxCollider>();
             // Depth grows with the outline's bulge, so "vela" adds 0.12 × width to the 0.15 m
             // base. The horizontal span matches the pole length without its overhang.
-            float fondo = 0.15f + fo.abombado * pto, altura = pto * ancho;
+            float fondo = 0.15f + fo.abombado * anchoTela, largo = anchoTela * anchoMaximo;
             // X and Z swap so that the span always follows the pole's axis.
-            if (box != null) box.size = ejeZ ? new Vector3(fondo, aa + 0.2f, altura)
-                                             : new Vector3(altura, aa + 0.2f, fondo);
+            if (box != null) box.size = ejeZ ? new Vector3(fondo, altoTela + 0.2f, largo)
+                                             : new Vector3(largo, altoTela + 0.2f, fondo);
 
             // mástil: poste vertical (estandarte de cruz)
             Transform mast = raiz.Find("EJ_mastil");
@@ -231,8 +231,8 @@ namespace EstandartesDelJarl
                     mast = g.transform;
                 }
                 // The mast runs from 0.3 m above the anchor to 1.4 m below the cloth's bottom; for
-                // "cruz" at normal size (aa = 4.158) it is 5.858 m long, a Y scale of 2.929.
-                float techo = anclaje.y + 0.3f, suelo = anclaje.y - aa - 1.4f;
+                // "cruz" at normal size (altoTela = 4.158) it is 5.858 m long, a Y scale of 2.929.
+                float techo = anclaje.y + 0.3f, suelo = anclaje.y - altoTela - 1.4f;
                 // Offset 0.06 m sideways across the pole's axis.
                 Vector3 lado = (ejeZ ? Vector3.right : Vector3.forward) * -0.06f;
                 mast.localPosition = new Vector3(anclaje.x, (techo + suelo) / 2f, anclaje.z) + lado;
@@ -613,9 +613,9 @@ namespace EstandartesDelJarl
                 bool ejeZ = t.z > t.x;
                 // For t = (1.2, 3, 0.05): length 1.2, thickness 0.05, and alto = min(1.2, 3) =
                 // 1.2, which passes the 0.6 × 1.2 thinness test.
-                float largo = ejeZ ? t.z : t.x, ancho = ejeZ ? t.x : t.z, alto = Mathf.Min(largo, t.y);
+                float largo = ejeZ ? t.z : t.x, grosor = ejeZ ? t.x : t.z, alto = Mathf.Min(largo, t.y);
                 // tela: plana y la mayor hasta ahora
-                if (ancho > 0.6f * alto || alto <= minimo) continue;
+                if (grosor > 0.6f * alto || alto <= minimo) continue;
                 minimo = alto;
                 mejor = new InfoTela();
                 mejor.r = rend; mejor.m = malla; mejor.ejeZ = ejeZ;
