@@ -156,23 +156,23 @@ namespace EstandartesDelJarl
 
                 // Ajuste repetido hasta tres veces: en cada pasada se descartan los
                 // vértices cuyo error supera tres veces la mediana
-                double[] ru = null, rv = null; float l0 = 0, l1 = 1, h0 = 0, h1 = 1;
+                double[] ru = null, rv = null; float h0 = 0, h1 = 1, y0 = 0, y1 = 1;
                 for (int pasada = 0; pasada < 3; pasada++)
                 {
-                    l0 = float.MaxValue; l1 = float.MinValue; h0 = float.MaxValue; h1 = float.MinValue;
+                    h0 = float.MaxValue; h1 = float.MinValue; y0 = float.MaxValue; y1 = float.MinValue;
                     foreach (int i in idx)
                     {
-                        l0 = Mathf.Min(l0, hs[i]); l1 = Mathf.Max(l1, hs[i]);
-                        h0 = Mathf.Min(h0, ys[i]); h1 = Mathf.Max(h1, ys[i]);
+                        h0 = Mathf.Min(h0, hs[i]); h1 = Mathf.Max(h1, hs[i]);
+                        y0 = Mathf.Min(y0, ys[i]); y1 = Mathf.Max(y1, ys[i]);
                     }
                     // A span under 0.01 in either direction leaves nothing to fit, and the method
                     // returns without coefficients.
-                    if (l1 - l0 < 0.01f || h1 - h0 < 0.01f) return;
-                    ru = Ajuste(idx, hs, ys, l0, l1, h0, h1, i => uv[i].x);
-                    rv = Ajuste(idx, hs, ys, l0, l1, h0, h1, i => uv[i].y);
+                    if (h1 - h0 < 0.01f || y1 - y0 < 0.01f) return;
+                    ru = Ajuste(idx, hs, ys, h0, h1, y0, y1, i => uv[i].x);
+                    rv = Ajuste(idx, hs, ys, h0, h1, y0, y1, i => uv[i].y);
                     if (ru == null || rv == null) return;
                     List<float> errs = new List<float>();
-                    foreach (int i in idx) errs.Add(Error(ru, rv, i, hs, ys, l0, l1, h0, h1, uv));
+                    foreach (int i in idx) errs.Add(Error(ru, rv, i, hs, ys, h0, h1, y0, y1, uv));
                     List<float> ord = errs.OrderBy(x => x).ToList();
                     // The cut is three times the median error (the upper middle element for an
                     // even count), never below 0.03 in UV units. Example: a median of 0.004 gives
@@ -197,7 +197,7 @@ namespace EstandartesDelJarl
                     // The logged points use the fit's normalisation: x runs from 0 at the smallest
                     // width coordinate to 1 at the largest, and y runs from 0 at the top to 1 at
                     // the bottom.
-                    foreach (int i in idx.Take(80)) sb.Append(" [" + ((hs[i] - l0) / (l1 - l0)).ToString("0.00") + " " + ((h1 - ys[i]) / (h1 - h0)).ToString("0.00") + " -> " + uv[i].x.ToString("0.000") + " " + uv[i].y.ToString("0.000") + "]");
+                    foreach (int i in idx.Take(80)) sb.Append(" [" + ((hs[i] - h0) / (h1 - h0)).ToString("0.00") + " " + ((y1 - ys[i]) / (y1 - y0)).ToString("0.00") + " -> " + uv[i].x.ToString("0.000") + " " + uv[i].y.ToString("0.000") + "]");
                     Plugin.Log.LogInfo(sb.ToString());
                 }
 
@@ -209,7 +209,7 @@ namespace EstandartesDelJarl
                     {
                         // Ajuste calls the lambda before c changes, so each fit reads its own
                         // channel.
-                        double[] rc = Ajuste(idx, hs, ys, l0, l1, h0, h1, i => c == 0 ? cs[i].r : c == 1 ? cs[i].g : c == 2 ? cs[i].b : cs[i].a);
+                        double[] rc = Ajuste(idx, hs, ys, h0, h1, y0, y1, i => c == 0 ? cs[i].r : c == 1 ? cs[i].g : c == 2 ? cs[i].b : cs[i].a);
                         // A channel that cannot be solved gets {0,0,0,1}, which through Base is
                         // the constant 1.
                         e.col[c] = rc != null ? F(rc) : new float[] { 0f, 0f, 0f, 1f };
@@ -232,9 +232,9 @@ namespace EstandartesDelJarl
         // tiene solución con el término |x - 0.5|, lo repite sin él
         private static double[] Ajuste(List<int> idx, float[] hs, float[] ys, float h0, float h1, float y0, float y1, Func<int, float> val)
         {
-            // Here h0 and h1 are the width bounds (the caller's l0 and l1), and y0 and y1 are the
-            // height bounds. A sums the outer product of the basis vector with itself, and b sums
-            // the basis vector times the target value.
+            // h0 and h1 are the width bounds, and y0 and y1 are the height bounds. A sums the outer
+            // product of the basis vector with itself, and b sums the basis vector times the
+            // target value.
             for (int pasada = 0; pasada < 2; pasada++)
             {
                 // The |x - 0.5| term lets a value that rises to the middle and falls back be
