@@ -78,9 +78,8 @@ namespace EstandartesDelJarl
             if (prefab == null) return;
             baseLeida = true;
             var cols = prefab.GetComponentsInChildren<Collider>(true);
-            // The loop breaks on its first pass, so only the first collider in hierarchy order
-            // sets the layer.
-            for (int i = 0; i < cols.Length; i++) { CapaColision = cols[i].gameObject.layer; break; }
+            // Only the first collider in hierarchy order sets the layer.
+            if (cols.Length > 0) CapaColision = cols[0].gameObject.layer;
             var info = InfoTela.Buscar(prefab);
             if (info != null)
             {

@@ -233,13 +233,13 @@ piece_potato_post = Trae un animal que te siga y usa el poste para atarlo (hasta
                     // Speed is clamped to at least 0.01, so zero or a negative value cannot divide
                     // by zero. With 2, a 100 s duration becomes 50 s; with 0, it becomes 10000 s.
                     float vel = Mathf.Max(0.01f, velFermentador.Value);
-                    __instance.m_fermentationDuration = __instance.m_fermentationDuration / vel;
+                    __instance.m_fermentationDuration /= vel;
                     // A multiplier of 1 or less leaves output unchanged. With 2, a conversion
                     // producing 6 items now produces 12.
                     int mult = Mathf.Max(1, multPociones.Value);
                     if (mult > 1 && __instance.m_conversion != null)
                         foreach (var conv in __instance.m_conversion)
-                            if (conv != null) conv.m_producedItems = conv.m_producedItems * mult;
+                            if (conv != null) conv.m_producedItems *= mult;
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("Fermentador: " + e.Message); }
             }
